@@ -43,6 +43,7 @@ namespace WeldeTix
                     // host.
                     Owner = MainWindow.aibatt;
                     await Task.Delay(300);
+                    Show();
 
                     Point p = _placementTarget.TranslatePoint(new(), Owner);
                     // Holds the target's width and height, not a DPI.
@@ -82,15 +83,20 @@ namespace WeldeTix
 
 
         // Вызывается при изменении положения родителя или размера ассоциированного элемента.
-        private void OnSizeLocationChanged()
+        private void OnSizeLocationChanged() => PlaceOver(this, _placementTarget, Owner);
+
+        /// <summary>
+        /// Moves window over placementTarget, which host holds; Webbox is placed the same way.
+        /// </summary>
+        internal static void PlaceOver(Window window, FrameworkElement placementTarget, Window host)
         {
-            // Owner is null while the host is hidden and the overlay may have no handle yet; any
-            // failure just skips this reposition.
+            // The host is null while Aibatt's owner is hidden and the window may have no handle
+            // yet; any failure just skips this reposition.
             try
             {
-                Point transformedPoint = _placementTarget.TranslatePoint(new(), Owner);
-                Point actualDpi = new(_placementTarget.ActualWidth, _placementTarget.ActualHeight);
-                var source = (HwndSource)PresentationSource.FromVisual(Owner);
+                Point transformedPoint = placementTarget.TranslatePoint(new(), host);
+                Point actualDpi = new(placementTarget.ActualWidth, placementTarget.ActualHeight);
+                var source = (HwndSource)PresentationSource.FromVisual(host);
                 CompositionTarget compositionTarget = source.CompositionTarget;
 
                 transformedPoint = compositionTarget.TransformToDevice.Transform(transformedPoint);
@@ -100,7 +106,7 @@ namespace WeldeTix
                 MainWindow.ClientToScreen(source.Handle, ref p);
 
                 MainWindow.POINT acd = new(actualDpi);
-                MainWindow.MoveWindow(((HwndSource)PresentationSource.FromVisual(this)).Handle, p.X, p.Y, acd.X, acd.Y, true);
+                MainWindow.MoveWindow(((HwndSource)PresentationSource.FromVisual(window)).Handle, p.X, p.Y, acd.X, acd.Y, true);
             }
             catch { }
         }

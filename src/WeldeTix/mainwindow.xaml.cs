@@ -135,7 +135,7 @@ namespace WeldeTix
             finishIcon.Visibility = Visibility.Hidden;
             CheckStatusAsync();
 
-            aibatt = new Aibatt(_aibatt);
+            Aibatt aibatt = new Aibatt(_aibatt); // the overlay; the static aibatt holds its host
             aibatt.Width = 619;
             aibatt.Height = 316;
             aibatt.AllowsTransparency = true;
