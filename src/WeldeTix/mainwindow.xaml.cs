@@ -365,14 +365,14 @@ namespace WeldeTix
             }
         }
 
-        private class Resolution
+        internal class Resolution
         {
             public string displayName;
             public int width;
             public int height;
         }
 
-        private Resolution[] availResolutions =
+        internal static Resolution[] availResolutions =
         {
             new Resolution{ displayName = "1024x768", width = 1024, height = 768 },
             new Resolution{ displayName = "1280x1024", width = 1280, height = 1024 },
@@ -383,10 +383,10 @@ namespace WeldeTix
             new Resolution{ displayName = "1360x768 (wide)", width = 1360, height = 768 },
             new Resolution{ displayName = "1400x1050", width = 1400, height = 1050 },
             new Resolution{ displayName = "1440x900 (wide)", width = 1440, height = 900 },
-            new Resolution{ displayName = "1650x1050 (wide)", width = 1680, height = 1050 },
+            new Resolution{ displayName = "1680x1050 (wide)", width = 1680, height = 1050 },
             new Resolution{ displayName = "1920x1080 (Fullscreen Only)", width = 1920, height = 1080 },
             new Resolution{ displayName = "2560x1440 (wide)", width = 2560, height = 1440 },
-            new Resolution{ displayName = "3440x2160 (wide)", width = 3440, height = 1440 },
+            new Resolution{ displayName = "3440x1440 (wide)", width = 3440, height = 1440 },
             new Resolution{ displayName = "3840x2160 (wide)", width = 3840, height = 2160 },
             new Resolution{ displayName = "4096x2304 (wide)", width = 4096, height = 2304 }
         };
