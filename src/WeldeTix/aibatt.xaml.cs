@@ -76,7 +76,7 @@ namespace WeldeTix
             if (!e.Cancel) // Обработчику может быть нужно Отменить закрытие контекста.
             {
                 // WM_DESTROY сообщение не будет отправлено в приложение, если окно Контекста закрыто.
-                Dispatcher.BeginInvoke(() => { Owner.Close(); });
+                Dispatcher.BeginInvoke(() => { Owner?.Close(); });
             }
         }
 

@@ -157,6 +157,7 @@ namespace WeldeTix
                 if (!_patchmutex.WaitOne(TimeSpan.FromSeconds(3), false))
                 {
                     _patchmutex.Dispose();
+                    _patchmutex = null; // not ours, so Window_Closing has none to release
                     this.Close();
                     Process.GetCurrentProcess().Kill();
                     return;
@@ -424,6 +425,7 @@ namespace WeldeTix
             {
                 try
                 {
+                    stream.SetLength(0); // a retry writes the file again from its start
                     using (Stream instream = client.OpenRead(name))
                     {
                         using (GZipStream gzstream = new GZipStream(instream, CompressionMode.Decompress))
@@ -541,7 +543,7 @@ namespace WeldeTix
                                     if (newPatcherVersion != PATCHVERSION)
                                     {
                                         //Ouh yeah, new update! Better download the new supersexy patcher! Woot!
-                                        using (var fs = File.Create("newLauncher.exe"))
+                                        using (var fs = File.Create(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\newLauncher.exe"))
                                         {
                                             this.Dispatcher.Invoke(new Action(() => { downloadType.Text = "Updating Patcher"; }));
                                             ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
@@ -749,7 +751,6 @@ namespace WeldeTix
                         CloseAndRestart();
                         break;
                     case eDlNotify.PATCH_COMPLETE:
-                        hasWorkerStarted = false;
                         progressCurrent.Value = progressCurrent.Maximum;
                         progressEntire.Value = progressEntire.Maximum;
                         schwung.Visibility = Visibility.Hidden;
@@ -895,8 +896,8 @@ namespace WeldeTix
         }
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            _patchmutex.ReleaseMutex();
-            _patchmutex.Dispose();
+            _patchmutex?.ReleaseMutex();
+            _patchmutex?.Dispose();
         }
         private void progressCurrent_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
