@@ -29,19 +29,19 @@ namespace WeldeTix
             _aibatt.Visibility = Visibility.Hidden;
             this._placementTarget = placementTarget;
 
-            MainWindow.aibatt = Window.GetWindow(placementTarget);
-            MainWindow.aibatt.LocationChanged += delegate (object? sender, EventArgs e) { OnSizeLocationChanged(); }; // Присоединяемся к LocationChanged родителя.
+            MainWindow.aibattHost = Window.GetWindow(placementTarget);
+            MainWindow.aibattHost.LocationChanged += delegate (object? sender, EventArgs e) { OnSizeLocationChanged(); }; // Присоединяемся к LocationChanged родителя.
             this._placementTarget.SizeChanged += (object sender, SizeChangedEventArgs e) => OnSizeLocationChanged();     // Присоединяемся к SizeChanged ассоциированного элемента.
 
             // Присоединяемся к IsVisibleChanged родителя.
 
-            MainWindow.aibatt.IsVisibleChanged += async delegate (object? s, DependencyPropertyChangedEventArgs e)
+            MainWindow.aibattHost.IsVisibleChanged += async delegate (object? s, DependencyPropertyChangedEventArgs e)
             {
-                if (MainWindow.aibatt.IsVisible)
+                if (MainWindow.aibattHost.IsVisible)
                 {
                     // The overlay is owned only while the host is visible, so it stays above the
                     // host.
-                    Owner = MainWindow.aibatt;
+                    Owner = MainWindow.aibattHost;
                     await Task.Delay(300);
                     Show();
 

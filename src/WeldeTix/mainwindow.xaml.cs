@@ -37,8 +37,8 @@ namespace WeldeTix
         const string YOUTUBEURI = "https://www.youtube.com/@examplegame";
         const string FACEBOOKURI = "https://www.facebook.com/examplegame";
 
-        public static Window webbox;
-        public static Window aibatt;
+        public static Window webboxHost;
+        public static Window aibattHost;
         private string currentPath;
 
         public static string startUpSalt = "caltenor";
@@ -135,15 +135,15 @@ namespace WeldeTix
             finishIcon.Visibility = Visibility.Hidden;
             CheckStatusAsync();
 
-            Aibatt aibatt = new Aibatt(_aibatt); // the overlay; the static aibatt holds its host
+            Aibatt aibatt = new Aibatt(_aibatt);
             aibatt.Width = 619;
             aibatt.Height = 316;
             aibatt.AllowsTransparency = true;
-            IntPtr webboxhandle = new WindowInteropHelper(aibatt).EnsureHandle();
+            IntPtr aibattHandle = new WindowInteropHelper(aibatt).EnsureHandle();
             //slider
-            sliderBox = new Webbox(_sliderBox, webboxhandle);
-            webbox.AllowsTransparency = true;
-            webbox.Topmost = false;
+            sliderBox = new Webbox(_sliderBox, aibattHandle);
+            webboxHost.AllowsTransparency = true;
+            webboxHost.Topmost = false;
             WebBrowser sliderBrowser = sliderBox.WebBrowser;
             sliderBrowser.Navigate(new Uri(sliderUrl));
             sliderBox.Visibility = Visibility.Hidden;

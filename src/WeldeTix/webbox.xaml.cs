@@ -22,13 +22,13 @@ namespace WeldeTix
             this._placementTarget = placementTarget;
             new WindowInteropHelper(this).Owner = owner;
 
-            MainWindow.webbox = Window.GetWindow(placementTarget);
+            MainWindow.webboxHost = Window.GetWindow(placementTarget);
             // Follows the launcher and the target, and is placed whenever it is shown.
-            MainWindow.webbox.LocationChanged += (sender, e) => OnSizeLocationChanged();
+            MainWindow.webboxHost.LocationChanged += (sender, e) => OnSizeLocationChanged();
             this._placementTarget.SizeChanged += (sender, e) => OnSizeLocationChanged();
             IsVisibleChanged += (sender, e) => OnSizeLocationChanged();
         }
 
-        private void OnSizeLocationChanged() => Aibatt.PlaceOver(this, _placementTarget, MainWindow.webbox);
+        private void OnSizeLocationChanged() => Aibatt.PlaceOver(this, _placementTarget, MainWindow.webboxHost);
     }
 }
