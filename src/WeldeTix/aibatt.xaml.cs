@@ -46,23 +46,20 @@ namespace WeldeTix
                     Show();
 
                     Point p = _placementTarget.TranslatePoint(new(), Owner);
-                    // Holds the target's width and height, not a DPI.
-                    Point actualDpi = new(_placementTarget.ActualWidth, _placementTarget.ActualHeight);
+                    Point actualSize = new(_placementTarget.ActualWidth, _placementTarget.ActualHeight);
                     var source = (HwndSource)PresentationSource.FromVisual(Owner);
                     CompositionTarget compositionTarget = source.CompositionTarget;
 
                     // TransformToDevice turns device-independent units into pixels; at 144 DPI a
                     // 200 by 40 element becomes 300 by 60.
                     p = compositionTarget.TransformToDevice.Transform(p);
-                    actualDpi = compositionTarget.TransformToDevice.Transform(actualDpi);
+                    actualSize = compositionTarget.TransformToDevice.Transform(actualSize);
 
                     MainWindow.POINT po = new(p);
                     MainWindow.ClientToScreen(source.Handle, ref po);
-                    MainWindow.POINT acd = new(actualDpi);
-                    MainWindow.MoveWindow(((HwndSource)PresentationSource.FromVisual(this)).Handle, po.X, po.Y, acd.X, acd.Y, true);
+                    MainWindow.POINT size = new(actualSize);
+                    MainWindow.MoveWindow(((HwndSource)PresentationSource.FromVisual(this)).Handle, po.X, po.Y, size.X, size.Y, true);
                     _aibatt.Visibility = Visibility.Visible;
-
-                    source = null; compositionTarget = null;
                 }
                 else Owner = null;
             };
@@ -95,18 +92,18 @@ namespace WeldeTix
             try
             {
                 Point transformedPoint = placementTarget.TranslatePoint(new(), host);
-                Point actualDpi = new(placementTarget.ActualWidth, placementTarget.ActualHeight);
+                Point actualSize = new(placementTarget.ActualWidth, placementTarget.ActualHeight);
                 var source = (HwndSource)PresentationSource.FromVisual(host);
                 CompositionTarget compositionTarget = source.CompositionTarget;
 
                 transformedPoint = compositionTarget.TransformToDevice.Transform(transformedPoint);
-                actualDpi = compositionTarget.TransformToDevice.Transform(actualDpi);
+                actualSize = compositionTarget.TransformToDevice.Transform(actualSize);
 
                 MainWindow.POINT p = new(transformedPoint);
                 MainWindow.ClientToScreen(source.Handle, ref p);
 
-                MainWindow.POINT acd = new(actualDpi);
-                MainWindow.MoveWindow(((HwndSource)PresentationSource.FromVisual(window)).Handle, p.X, p.Y, acd.X, acd.Y, true);
+                MainWindow.POINT size = new(actualSize);
+                MainWindow.MoveWindow(((HwndSource)PresentationSource.FromVisual(window)).Handle, p.X, p.Y, size.X, size.Y, true);
             }
             catch { }
         }
