@@ -523,7 +523,7 @@ namespace WeldeTix
                             //gotta read it now! :)
                             m.Seek(0, SeekOrigin.Begin);
                             string temp;
-                            string search = "";
+                            string folder = "";
                             char[] delim =
                                 new char[] { ' ' }; //only need to seperate it by space; splitting by \n is done inside .NET library already.
 
@@ -557,10 +557,10 @@ namespace WeldeTix
                                 else if (rxDir.IsMatch(temp))
                                 {
                                     //das ist ein Ordner.
-                                    if (temp.Length > 2) search = temp.Substring(2) + "\\";
-                                    else search = "";
-                                    if (search.Length > 0)
-                                        Directory.CreateDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + search);
+                                    if (temp.Length > 2) folder = temp.Substring(2) + "\\";
+                                    else folder = "";
+                                    if (folder.Length > 0)
+                                        Directory.CreateDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + folder);
                                 }
                                 else if (rxFile.IsMatch(temp))
                                 {
@@ -569,7 +569,7 @@ namespace WeldeTix
 
                                     //Check if the file does NOT exist, or is a different size. If so, it MUST be different..
                                     bool isDifferentToLocal = true;
-                                    string fileSubPath = search + fileData[4];
+                                    string fileSubPath = folder + fileData[4];
                                     DateTime winFileTime = DateTime.MinValue;
 
                                     FileInfo fInfo = new FileInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + fileSubPath);
@@ -632,8 +632,8 @@ namespace WeldeTix
                                         fs.Close();
                                         fs.Dispose();
                                         string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + fPath;
-                                        DateTime timer = fileTimeList[timeidx++];
-                                        File.SetLastWriteTimeUtc(path, timer);
+                                        DateTime fileTime = fileTimeList[timeidx++];
+                                        File.SetLastWriteTimeUtc(path, fileTime);
                                         worker.ReportProgress(++counter, 2);
                                     }
                                 }
