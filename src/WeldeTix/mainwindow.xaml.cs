@@ -439,7 +439,7 @@ namespace WeldeTix
                             }
 
                             totalDownloadedByte = 0;
-                            while ((count = gzstream.Read(buffer, 0, 1024 * 256)) != 0)
+                            while ((count = gzstream.Read(buffer, 0, buffer.Length)) != 0)
                             {
                                 BPs += count;
                                 this.Dispatcher.Invoke(new Action(() =>
@@ -683,7 +683,7 @@ namespace WeldeTix
                     break;
                 case 2:
                     progressEntire.Value = e.ProgressPercentage;
-                    TaskbarItemInfo.ProgressValue = e.ProgressPercentage / (double)progressEntire.Maximum;
+                    TaskbarItemInfo.ProgressValue = e.ProgressPercentage / progressEntire.Maximum;
                     downloadcount.Text = string.Format("{0}", progressEntire.Value.ToString("0"));
 
                     FilesDone2.Text = string.Format("{0}", progressEntire.Value.ToString("0"));
