@@ -18,8 +18,7 @@ namespace WeldeTix
             {
                 using (StreamWriter streamWriter = File.CreateText(INIPath))
                 {
-                    var sr = "[option]\n";
-                    streamWriter.Write(sr);
+                    streamWriter.Write("[option]\n");
                     streamWriter.Close();
                 }
             }
